@@ -120,12 +120,12 @@ namespace sra
         {
             result_textBox.Clear();
 
-            result_textBox.AppendText("Recognized: " + e.Result.Text + "\nConfidence: " + e.Result.Confidence + "\n Semantics: " + e.Result.Semantics.Value.ToString());
+            result_textBox.AppendText("Recognized: " + e.Result.Text + "\nConfidence: " + e.Result.Confidence + "\n Semantics: " + e.Result.Semantics.Value);
             if (!parse)
                 myBus.SendMsg("sra5 Text=" + e.Result.Text + " Confidence=" + e.Result.Confidence);
             else
             {
-                myBus.SendMsg("sra5 Parsed=" + e.Result.Semantics.Value.ToString() + " Confidence=" + e.Result.Confidence + " NP=" + NP + " Num_A=0");
+                myBus.SendMsg("sra5 Parsed=" + e.Result.Semantics.Value + " Confidence=" + e.Result.Confidence + " NP=" + NP + " Num_A=0");
                 NP++;
             }
         }
